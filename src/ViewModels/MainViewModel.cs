@@ -297,9 +297,20 @@ public class MainViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            await _authService.ClearSessionAsync();
+            // A server that cannot be reached has not refused the saved login, so it stays for the next start.
+            if (ex is not HttpRequestException { StatusCode: null })
+            {
+                await _authService.ClearSessionAsync();
+            }
+
             ApplySignedOutState($"Unable to restore login: {ex.Message}");
-            await LoadAppsAsync();
+            try
+            {
+                await LoadAppsAsync();
+            }
+            catch
+            {
+            }
         }
         finally
         {
@@ -388,7 +399,8 @@ public class MainViewModel : ObservableObject
 
     private async Task DownloadSelectedAppAsync()
     {
-        if (SelectedApp is null)
+        var app = SelectedApp;
+        if (app is null)
         {
             return;
         }
@@ -397,42 +409,42 @@ public class MainViewModel : ObservableObject
         {
             _isBusy = true;
             DownloadProgress = 0;
-            StatusMessage = $"Downloading {SelectedApp.Name}...";
+            StatusMessage = $"Downloading {app.Name}...";
             RefreshCommandStates();
 
-            var appDirectory = GetAppDirectory(SelectedApp.Id);
-            var packagePath = Path.Combine(appDirectory, $"{SelectedApp.Id}.zip");
-            var versionPath = GetInstalledVersionPath(SelectedApp.Id);
-            var installedVersion = await ReadInstalledVersionAsync(SelectedApp.Id);
+            var appDirectory = GetAppDirectory(app.Id);
+            var packagePath = Path.Combine(appDirectory, $"{app.Id}.zip");
+            var versionPath = GetInstalledVersionPath(app.Id);
+            var installedVersion = await ReadInstalledVersionAsync(app.Id);
             Directory.CreateDirectory(appDirectory);
             var progress = new Progress<double>(value => DownloadProgress = value);
 
             if (_selectedDiscordSettings?.Enabled == true)
             {
-                QueueDiscordPresenceUpdate(() => _discordRichPresenceService.UpdateDownloadingPresenceAsync(SelectedApp, _selectedDiscordSettings));
+                QueueDiscordPresenceUpdate(() => _discordRichPresenceService.UpdateDownloadingPresenceAsync(app, _selectedDiscordSettings));
             }
 
             var appliedDeltaUpdate = !string.IsNullOrWhiteSpace(installedVersion) &&
-                                     !string.Equals(installedVersion, SelectedApp.Version, StringComparison.OrdinalIgnoreCase);
+                                     !string.Equals(installedVersion, app.Version, StringComparison.OrdinalIgnoreCase);
 
             if (appliedDeltaUpdate)
             {
-                appliedDeltaUpdate = await TryApplyDeltaUpdateAsync(SelectedApp, installedVersion, appDirectory, versionPath);
+                appliedDeltaUpdate = await TryApplyDeltaUpdateAsync(app, installedVersion, appDirectory, versionPath);
             }
 
             if (!appliedDeltaUpdate)
             {
-                ClearInstallDirectory(appDirectory, packagePath, versionPath, SelectedApp.Exclusions);
+                ClearInstallDirectory(appDirectory, packagePath, versionPath, app.Exclusions);
 
-                await _apiClient.DownloadPackageAsync(SelectedApp, packagePath, progress);
+                await _apiClient.DownloadPackageAsync(app, packagePath, progress);
                 ZipFile.ExtractToDirectory(packagePath, appDirectory, overwriteFiles: true);
                 File.Delete(packagePath);
-                await File.WriteAllTextAsync(versionPath, SelectedApp.Version);
+                await File.WriteAllTextAsync(versionPath, app.Version);
             }
 
             DownloadButtonText = "Reinstall";
-            StatusMessage = $"{SelectedApp.Name} installed to {appDirectory}";
-            RaiseNotification("Install Complete", $"{SelectedApp.Name} is ready to launch.");
+            StatusMessage = $"{app.Name} installed to {appDirectory}";
+            RaiseNotification("Install Complete", $"{app.Name} is ready to launch.");
             await RefreshSelectedAppStateAsync();
             if (_selectedDiscordSettings?.Enabled == true)
             {
@@ -478,6 +490,14 @@ public class MainViewModel : ObservableObject
         catch (Exception ex)
         {
             ApplySignedOutState($"Login failed: {ex.Message}");
+            try
+            {
+                await LoadAppsAsync();
+                StatusMessage = $"Login failed: {ex.Message}";
+            }
+            catch
+            {
+            }
         }
         finally
         {
